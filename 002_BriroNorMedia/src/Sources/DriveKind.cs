@@ -1,0 +1,10 @@
+namespace BriroNor.Media.Sources;
+
+/// <summary>
+/// The two kinds of storage a media source can be.
+/// </summary>
+public enum DriveKind
+{
+    Volume = 0,
+    Disk = 1,
+}

@@ -1,0 +1,49 @@
+namespace BriroNor.Media.Video;
+
+/// <summary>What was found wrong with a video file.</summary>
+public enum VideoProblem
+{
+    None,
+
+    /// <summary>
+    /// The file's index exists but is damaged; CanRepair is true and NeedsReference is false, so a
+    /// repair proceeds without a reference video.
+    /// </summary>
+    DamagedIndex,
+
+    /// <summary>
+    /// No index at all; this is the only problem that makes NeedsReference true, so a repair then
+    /// takes a reference video.
+    /// </summary>
+    MissingIndex,
+}
+
+/// <summary>What came out of reading a video file without changing it.</summary>
+public sealed class VideoDiagnosis
+{
+    public required string Path { get; init; }
+    public long Length { get; init; }
+    public VideoProblem Problem { get; init; }
+    public string Summary { get; init; } = "";
+    public IReadOnlyList<TrackSummary> Tracks { get; init; } = Array.Empty<TrackSummary>();
+
+    /// <summary>True when a repair takes a reference video.</summary>
+    public bool NeedsReference => Problem == VideoProblem.MissingIndex;
+
+    /// <summary>True when the tool can attempt a repair.</summary>
+    public bool CanRepair => Problem is VideoProblem.None or VideoProblem.DamagedIndex or VideoProblem.MissingIndex;
+
+    // What a repair needs once it has been decided to act.
+    internal Mp4Movie? Movie { get; init; }
+
+    /// <summary>
+    /// Together with DataEnd, bounds a region of the file that a repair reads from; only set on
+    /// diagnoses that led to acting.
+    /// </summary>
+    internal long DataStart { get; init; }
+
+    internal long DataEnd { get; init; }
+
+    /// <summary>The file's own leading box, if it has one.</summary>
+    internal byte[]? FtypBox { get; init; }
+}
