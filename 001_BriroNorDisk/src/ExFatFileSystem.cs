@@ -47,7 +47,7 @@ internal sealed class ExFatFileSystem : ClusterFileSystem
                 var c = new ClusterContent(BinaryPrimitives.ReadUInt32LittleEndian(root.AsSpan(i + 20)), BinaryPrimitives.ReadInt64LittleEndian(root.AsSpan(i + 24)), false);
                 _bitmap = ReadClusters(Clusters(c, out _), c.Size);
             }
-            if (root[i] == 0x83) Label = Encoding.Unicode.GetString(root.AsSpan(i + 2, Math.Min(11, root[i + 1]) * 2));
+            if (root[i] == 0x83) Label = Encoding.Unicode.GetString(root.AsSpan(i + 2, Math.Min(11, (int)root[i + 1]) * 2));
         }
         ReadDirectory(root, Root, false, [_rootCluster], 0, ct);
         MarkOverlaps();

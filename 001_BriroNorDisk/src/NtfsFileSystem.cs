@@ -548,6 +548,10 @@ internal sealed class NtfsFileSystem : FileSystem
         }
     }
 
+    // NTFS times count 100 ns steps since 1601 (UTC); zero or out of range means no time.
+    private static DateTime? FromFileTime(long time) =>
+        time > 0 && time <= DateTime.MaxValue.ToFileTimeUtc() ? DateTime.FromFileTime(time) : null;
+
     private void ReadVolumeName()
     {
         var r = ReadRecord(3);

@@ -6,5 +6,5 @@ namespace BriroNor.Media.Sources;
 public enum DriveKind
 {
     Volume = 0,
-    Disk = 1,
+    WholeDisk = 1,
 }

@@ -1,0 +1,33 @@
+using Microsoft.Win32.SafeHandles;
+
+namespace BriroNor.Media.Sources;
+
+/// <summary>A disk image file (raw or the file behind a virtual disk), only read.</summary>
+public sealed class ImageFileSource : ByteSource
+{
+    private readonly SafeFileHandle _handle;
+
+    public ImageFileSource(string path)
+    {
+        _handle = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        Name = System.IO.Path.GetFileName(path);
+        Length = RandomAccess.GetLength(_handle);
+    }
+
+    public override string Name { get; }
+    public override long Length { get; }
+
+    protected override int ReadAligned(long offset, Span<byte> buffer)
+    {
+        int done = 0;
+        while (done < buffer.Length)
+        {
+            int read = RandomAccess.Read(_handle, buffer[done..], offset + done);
+            if (read <= 0) break;
+            done += read;
+        }
+        return done;
+    }
+
+    public override void Dispose() => _handle.Dispose();
+}
