@@ -21,7 +21,7 @@ public sealed class FsNode(string name, bool isDirectory)
     /// <summary>A deleted file whose space is in use again.</summary>
     public bool MaybeOverwritten { get; set; }
 
-    public FsNode? Parent { get; private set; }
+    internal FsNode? Parent { get; private set; }
     public IReadOnlyList<FsNode> Children => _children;
 
     /// <summary>The path inside the volume, "/" for the root.</summary>

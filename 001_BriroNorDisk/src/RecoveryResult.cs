@@ -1,4 +1,3 @@
-using BriroNor.Media;
 namespace BriroNor.Disk;
 
 /// <summary>Cluster-level recovery result of each child file system.</summary>

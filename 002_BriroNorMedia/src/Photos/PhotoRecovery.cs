@@ -3,6 +3,74 @@ using BriroNor.Media.Sources;
 
 namespace BriroNor.Media.Photos;
 
+internal sealed class JpegFormat : PhotoFormat
+{
+    public override string Name => "JPEG";
+    // The start-of-image marker is always followed by the next marker's 0xFF.
+    public override bool Matches(ReadOnlySpan<byte> h) => h[0] == 0xFF && h[1] == 0xD8 && h[2] == 0xFF;
+
+    public override PhotoMeasure? Measure(SourceReader r)
+    {
+        // The start-of-image marker was already checked by Matches; the marker segments follow it.
+        if (!r.Skip(2)) return null;
+        int width = 0, height = 0;
+        DateTime? taken = null;
+        Span<byte> body = stackalloc byte[6];
+        while (true)
+        {
+            if (!r.TryReadByte(out byte ff) || ff != 0xFF) return null;
+            byte marker;
+            // Any number of 0xFF fill bytes may come before a marker.
+            do { if (!r.TryReadByte(out marker)) return null; } while (marker == 0xFF);
+            // The end-of-image marker ends the file right after its two bytes.
+            if (marker == 0xD9) break;
+            // Restart markers and TEM stand alone, without a length.
+            if (marker is 0x01 or (>= 0xD0 and <= 0xD7)) continue;
+            // 0x00 is no marker, and a second start of image means the data is not one JPEG.
+            if (marker is 0x00 or 0xD8) return null;
+
+            // The segment length counts its own two bytes.
+            if (!r.TryU16BE(out ushort length) || length < 2) return null;
+            long segment = r.Position;
+            // SOF0 to SOF15 carry precision, height and width; C4, C8 and CC are other markers.
+            if (marker is >= 0xC0 and <= 0xCF and not (0xC4 or 0xC8 or 0xCC) && length >= 7)
+            {
+                if (!r.TryRead(body[..5])) return null;
+                height = BinaryPrimitives.ReadUInt16BigEndian(body[1..]);
+                width = BinaryPrimitives.ReadUInt16BigEndian(body[3..]);
+            }
+            else if (marker == 0xE1 && taken is null && length > 8 &&
+                     r.TryRead(body) && body.SequenceEqual("Exif\0\0"u8))
+            {
+                // The Exif block is a TIFF whose offsets count from its own header, right after
+                // "Exif\0\0".
+                long tiff = r.Offset;
+                var t = TiffStructure.Parse(
+                    (long offset, Span<byte> dest) => r.TryReadAt(tiff + offset, dest), length - 8);
+                taken = t?.Taken;
+            }
+            r.Position = segment;
+            if (!r.Skip(length - 2)) return null;
+
+            if (marker != 0xDA) continue;
+            // After a start of scan comes entropy-coded data, in which 0xFF is followed by a
+            // stuffed 0x00 or a restart marker; any other byte after 0xFF is the next marker.
+            while (true)
+            {
+                // A picture whose end never comes within MaxLength is not a whole picture.
+                if (!r.SkipPast(0xFF) || !r.TryReadByte(out byte next)) return null;
+                if (next is 0x00 or (>= 0xD0 and <= 0xD7)) continue;
+                // Back onto the marker's 0xFF, for the segment loop to read.
+                r.Position -= 2;
+                break;
+            }
+        }
+        if (width <= 0 || height <= 0) return null;
+        // After the end-of-image marker the reader sits at the end of the file.
+        return new PhotoMeasure(r.Offset, ".jpg", width, height, taken, 0);
+    }
+}
+
 internal sealed class PngFormat : PhotoFormat
 {
     public override string Name => "PNG";
@@ -135,6 +203,33 @@ internal sealed class BmpFormat : PhotoFormat
         uint dib = BinaryPrimitives.ReadUInt32LittleEndian(h[14..]);
         // Only the known DIB header sizes are accepted.
         return dib is 12 or 40 or 52 or 56 or 108 or 124;
+    }
+
+    public override PhotoMeasure? Measure(SourceReader r)
+    {
+        Span<byte> h = stackalloc byte[26];
+        if (!r.TryRead(h)) return null;
+        // The file header states the whole file's length, which must hold both headers and fit
+        // the readable range.
+        long length = BinaryPrimitives.ReadUInt32LittleEndian(h[2..]);
+        uint dib = BinaryPrimitives.ReadUInt32LittleEndian(h[14..]);
+        if (length < 14 + dib || r.Start + length > r.Limit) return null;
+
+        int width, height;
+        if (dib == 12)
+        {
+            // The old OS/2 header holds 16-bit width and height.
+            width = BinaryPrimitives.ReadUInt16LittleEndian(h[18..]);
+            height = BinaryPrimitives.ReadUInt16LittleEndian(h[20..]);
+        }
+        else
+        {
+            width = BinaryPrimitives.ReadInt32LittleEndian(h[18..]);
+            // A negative height marks rows stored top-down.
+            height = Math.Abs(BinaryPrimitives.ReadInt32LittleEndian(h[22..]));
+        }
+        if (width <= 0 || height <= 0) return null;
+        return new PhotoMeasure(length, ".bmp", width, height, null, 0);
     }
 }
 

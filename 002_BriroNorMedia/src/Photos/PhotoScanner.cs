@@ -22,7 +22,7 @@ public sealed class PhotoScanner(ByteSource source, PhotoScanOptions? options = 
 
     private readonly ByteSource _source = source;
     private readonly PhotoScanOptions _options = options ?? new();
-    private readonly PhotoFormat[] _formats = [.. PhotoFormat.All.Where(f => _options.Formats is null || _options.Formats.Contains(f.Name))];
+    private readonly PhotoFormat[] _formats = [.. PhotoFormat.All.Where(f => options?.Formats is null || options.Formats.Contains(f.Name))];
 
     /// <param name="found">Per file - as the file is complete, which usually means a long time after its start.</param>
     /// <returns>The number of files found.</returns>

@@ -17,12 +17,15 @@ public sealed class ImageFileSource : ByteSource
     public override string Name { get; }
     public override long Length { get; }
 
-    protected override int ReadAligned(long offset, Span<byte> buffer)
+    protected override int ReadAligned(long offset, Span<byte> buffer) => ReadAll(_handle, offset, buffer);
+
+    /// <summary>Reads until the buffer is full or the file ends (a file may hand back less than asked).</summary>
+    internal static int ReadAll(SafeFileHandle handle, long offset, Span<byte> buffer)
     {
         int done = 0;
         while (done < buffer.Length)
         {
-            int read = RandomAccess.Read(_handle, buffer[done..], offset + done);
+            int read = RandomAccess.Read(handle, buffer[done..], offset + done);
             if (read <= 0) break;
             done += read;
         }

@@ -174,7 +174,7 @@ public sealed record Mp4Track
     public int Width { get; init; }
     public int Height { get; init; }
 
-    /// <summary>The whole tkhd box.</summary>
+    /// <summary>The tkhd box's content, version first.</summary>
     public byte[] Tkhd { get; init; } = [];
     public byte[] Mdhd { get; init; } = [];
     public byte[] HdlrBox { get; init; } = [];
@@ -184,7 +184,7 @@ public sealed record Mp4Track
     /// <summary>The sample description box, which is what makes a track decodable.</summary>
     public byte[] Stsd { get; init; } = [];
 
-    public byte[] ElstEntry { get; init; } = [];
+    public byte[]? ElstEntry { get; init; }
 
     /// <summary>The samples, in order.</summary>
     public List<Mp4Sample> Samples { get; set; } = [];

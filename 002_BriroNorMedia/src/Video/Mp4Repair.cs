@@ -1,23 +1,5 @@
 namespace BriroNor.Media.Video;
 
-/// <summary>What was found wrong with a video file.</summary>
-public enum VideoProblem
-{
-    None,
-
-    /// <summary>
-    /// The file's index exists but is damaged; CanRepair is true and NeedsReference is false, so a
-    /// repair proceeds without a reference video.
-    /// </summary>
-    DamagedIndex,
-
-    /// <summary>
-    /// No index at all; this is the only problem that makes NeedsReference true, so a repair then
-    /// takes a reference video.
-    /// </summary>
-    MissingIndex,
-}
-
 /// <summary>What came out of reading a video file without changing it.</summary>
 public sealed class VideoDiagnosis
 {
@@ -31,7 +13,7 @@ public sealed class VideoDiagnosis
     public bool NeedsReference => Problem == VideoProblem.MissingIndex;
 
     /// <summary>True when the tool can attempt a repair.</summary>
-    public bool CanRepair => Problem is VideoProblem.None or VideoProblem.DamagedIndex or VideoProblem.MissingIndex;
+    public bool CanRepair => Problem is VideoProblem.None or VideoProblem.Truncated or VideoProblem.MissingIndex;
 
     // What a repair needs once it has been decided to act.
     internal Mp4Movie? Movie { get; init; }

@@ -352,7 +352,7 @@ public static class VideoRepairer
                         // so they are skipped.
                     { damaged += f.Size; pos += f.Size; continue; }
                     if (frames.Count == 0)
-                        f = nal.ReadFrame(window.AsSpan(0, got), pos, winStart, requireStart: true)!.Value;
+                        f = nal.ReadFrame(window.AsSpan(0, got), pos, winStart, commit: true)!.Value;
                     frames.Add(f);
                     keptBytes += f.Size;
                     pos += f.Size;
@@ -476,14 +476,14 @@ public static class VideoRepairer
                     continue;
                 // At each chunk step a frame is tried one, two and three chunk sizes further on. A
                 // frame found there is accepted at once, before any search byte by byte.
-                if (nal.ReadFrame(data, p, baseOffset, requireStart: false) is { })
+                if (nal.ReadFrame(data, p, baseOffset, commit: false) is { })
                     return p;
             }
         }
         if (pcmChunks.Length == 0)
         {
             int i = pos + 1;
-            while (i < data.Length && nal.ReadFrame(data, i, baseOffset, requireStart: false) is null)
+            while (i < data.Length && nal.ReadFrame(data, i, baseOffset, commit: false) is null)
                 i++;
             return i;
         }
@@ -519,14 +519,14 @@ public static class VideoRepairer
     /// </summary>
     private static bool FrameChainStarts(NalStream nal, ReadOnlySpan<byte> data, int at, long baseOffset, bool last)
     {
-        if (nal.ReadFrame(data, at, baseOffset, requireStart: false) is not { } f)
+        if (nal.ReadFrame(data, at, baseOffset, commit: false) is not { } f)
             return false;
         int next = at + f.Size;
         // 64 bytes are kept free at the end so that the next frame's header can be read in full.
         // Without them the check depends on whether this is the last window.
         if (next >= data.Length - 64)
             return last;
-        return nal.ReadFrame(data, next, baseOffset, requireStart: false, afterFrame: f.FrameNum) is not null;
+        return nal.ReadFrame(data, next, baseOffset, commit: false, previous: f.FrameNum) is not null;
     }
 
     /// <summary>

@@ -556,7 +556,7 @@ public sealed partial class PartitionRecoveryViewModel : ToolShellViewModel, Sys
             .Concat(DriveInfo.GetDrives()
                 .Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable)
                 .Select(d => d.RootDirectory.FullName))
-            .FirstOrDefault(c => _disk is null || !DriveCatalog.IsOnSource(_disk, c)) ?? "";
+            .FirstOrDefault(c => c.Length > 0 && (_disk is null || !DriveCatalog.IsOnSource(_disk, c))) ?? "";
         return drive.Length == 0 ? "" : Path.Combine(drive, "Recovered files");
     }
 
