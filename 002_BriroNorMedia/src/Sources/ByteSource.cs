@@ -37,5 +37,5 @@ public abstract class ByteSource : IDisposable
     /// <summary>Reads whole sectors at a sector-aligned offset.</summary>
     protected abstract int ReadAligned(long offset, Span<byte> buffer);
 
-    public virtual void Dispose() => GC.SuppressFinalize(this);
+    public virtual void Dispose() { }
 }
