@@ -9,8 +9,10 @@ static class PhotoCommand
     {
         try
         {
-            // A listed drive is read from its device; anything else is a disk image file (a VHD is unwrapped).
-            using var input = DriveCatalog.List().Any(d => d.Id == source) ? new DeviceSource(source) : DiskImage.Open(source);
+            // A listed drive is read from its device, also when named through a link (as under /dev/disk/by-id/);
+            // anything else is a disk image file (a VHD is unwrapped).
+            var drive = File.Exists(source) ? File.ResolveLinkTarget(source, true)?.FullName ?? source : source;
+            using var input = DriveCatalog.List().Any(d => d.Id == drive) ? new DeviceSource(drive) : DiskImage.Open(source);
 
             var photos = new List<FoundPhoto>();
             new PhotoScanner(input).Scan(photo =>

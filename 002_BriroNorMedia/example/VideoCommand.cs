@@ -5,15 +5,15 @@ static class VideoCommand
 {
     public static int Run(string broken, string output, string? reference)
     {
-        var diagnosis = VideoRepairer.Inspect(broken);
-        Console.WriteLine($"{diagnosis.Problem}: {diagnosis.Summary}");
-        foreach (var t in diagnosis.Tracks)
-            Console.WriteLine($"  {t.Kind} {t.Codec}{(t.Width > 0 ? $" {t.Width}x{t.Height}" : "")}: {t.FramesInFile} of {t.Frames} frames in the file, {t.Seconds:0.0} s");
-        if (!diagnosis.CanRepair)
-            return 1;
-
         try
         {
+            var diagnosis = VideoRepairer.Inspect(broken);
+            Console.WriteLine($"{diagnosis.Problem}: {diagnosis.Summary}");
+            foreach (var t in diagnosis.Tracks)
+                Console.WriteLine($"  {t.Kind} {t.Codec}{(t.Width > 0 ? $" {t.Width}x{t.Height}" : "")}: {t.FramesInFile} of {t.Frames} frames in the file, {t.Seconds:0.0} s");
+            if (!diagnosis.CanRepair)
+                return 1;
+
             var result = VideoRepairer.Repair(broken, output, reference);
             Console.WriteLine($"{result.Method}: {result.OutputPath}");
             foreach (var t in result.Tracks)
@@ -23,7 +23,7 @@ static class VideoCommand
                 Console.WriteLine("Warning: " + warning);
             return 0;
         }
-        // What the repair refuses or cannot do is said in its message.
+        // A video that cannot be read, and what the repair refuses or cannot do, is said in its message.
         catch (Exception e) when (e is InvalidOperationException or InvalidDataException or NotSupportedException or IOException)
         {
             Console.Error.WriteLine(e.Message);

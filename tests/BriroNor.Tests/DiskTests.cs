@@ -182,14 +182,7 @@ public class DiskTests
         using var disk = DiskImage.Open(Volume("exfat"));
         var fs = Load(disk);
         var folder = TestTools.TempFolder();
-        try
-        {
-            TestTools.Run("mount", "-t", "tmpfs", "-o", "size=64k", "tmpfs", folder);
-        }
-        catch (InvalidOperationException)
-        {
-            return; // no mount here: nothing to fill
-        }
+        TestTools.Run("mount", "-t", "tmpfs", "-o", "size=64k", "tmpfs", folder);
         try
         {
             Assert.Throws<IOException>(() => FileRecovery.Save(fs, Files(fs), folder, null, null, default));

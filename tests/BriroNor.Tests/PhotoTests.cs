@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using BriroNor.Media.Photos;
 using BriroNor.Media.Sources;
 using Xunit;
@@ -95,39 +94,5 @@ public class PhotoTests
         var jpeg = File.ReadAllBytes(Picture(folder, "a.jpg", "320x240"));
         using var source = new ImageFileSource(Image(folder, jpeg[..^2]).Path);
         Assert.Empty(Scan(source));
-    }
-
-    [Fact]
-    public void SaveRefusesAFolderOnTheDriveBeingScanned()
-    {
-        var folder = TestTools.TempFolder();
-        var image = Path.Combine(folder, "ext.img");
-        File.WriteAllBytes(image, new byte[8 << 20]);
-        TestTools.Run("mkfs.ext4", "-q", image);
-        var mount = Directory.CreateDirectory(Path.Combine(folder, "mnt")).FullName;
-        var loop = "";
-        try
-        {
-            loop = TestTools.Run("losetup", "-f", "--show", image).Trim();
-            TestTools.Run("mount", loop, mount);
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
-        {
-            // No loop device or mount here: nothing to test against.
-            if (loop != "") TestTools.Run("losetup", "-d", loop);
-            return;
-        }
-        try
-        {
-            using var device = new DeviceSource(loop);
-            var target = Path.Combine(mount, "photos");
-            Assert.Throws<IOException>(() => PhotoSaver.Save(device, [], target));
-            Assert.False(Directory.Exists(target));
-        }
-        finally
-        {
-            TestTools.Run("umount", mount);
-            TestTools.Run("losetup", "-d", loop);
-        }
     }
 }

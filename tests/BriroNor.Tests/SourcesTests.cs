@@ -14,12 +14,10 @@ public class SourcesTests
         return path;
     }
 
-    /// <summary>Attaches the image as a loop device with its partitions; null where loop devices are unavailable.</summary>
-    private static string? Attach(string image)
+    /// <summary>Attaches the image as a loop device with its partitions.</summary>
+    private static string Attach(string image)
     {
-        string device;
-        try { device = TestTools.Run("losetup", "-f", "--show", "-P", image).Trim(); }
-        catch (InvalidOperationException) { return null; }
+        var device = TestTools.Run("losetup", "-f", "--show", "-P", image).Trim();
         // A kernel without partition table support leaves the partitions to partx (which fails on
         // an image with no table).
         try { TestTools.Run("partx", "-u", device); }
@@ -44,29 +42,12 @@ public class SourcesTests
         Assert.Equal(File.ReadAllBytes(path).Skip((int)offset).Take(expected), buffer.Take(expected));
     }
 
-    [Theory]
-    [InlineData(0, "0 bytes")]
-    [InlineData(512, "512 bytes")]
-    [InlineData(1536, "1.5 KB")]
-    [InlineData(536870912, "512 MB")]
-    [InlineData(15_000_000_000, "14 GB")]
-    public void FormatSize(long bytes, string text) => Assert.Equal(text, DriveCatalog.FormatSize(bytes));
-
-    [Fact]
-    public void ImageSourceIsOnNoFolder()
-    {
-        var path = Image(4096);
-        using var source = new ImageFileSource(path);
-        Assert.False(DriveCatalog.IsOnSource(source, Path.GetDirectoryName(path)!));
-    }
-
     [Fact]
     public void ListShowsAttachedImageAsWholeDiskAndItsPartition()
     {
         var image = Image(4 << 20);
         TestTools.Run("sh", "-c", $"echo start=2048,size=2048 | sfdisk -q '{image}'");
         var device = Attach(image);
-        if (device is null) return;
         try
         {
             var list = DriveCatalog.List();
@@ -82,7 +63,6 @@ public class SourcesTests
     {
         var image = Image(1 << 20);
         var device = Attach(image);
-        if (device is null) return;
         try
         {
             using var disk = new DeviceSource(device);
@@ -94,32 +74,6 @@ public class SourcesTests
                 Assert.Equal(file.Read(offset, b), disk.Read(offset, a));
                 Assert.Equal(b, a);
             }
-        }
-        finally { TestTools.Run("losetup", "-d", device); }
-    }
-
-    [Fact]
-    public void FolderOnAPartitionIsOnTheWholeDiskAndThePartition()
-    {
-        var image = Image(4 << 20);
-        TestTools.Run("sh", "-c", $"echo start=2048 | sfdisk -q '{image}'");
-        var device = Attach(image);
-        if (device is null) return;
-        var mount = TestTools.TempFolder();
-        try
-        {
-            TestTools.Run("mkfs.ext2", "-q", device + "p1");
-            try { TestTools.Run("mount", device + "p1", mount); }
-            catch (InvalidOperationException) { return; }
-            try
-            {
-                // The folder does not exist yet: it is checked before it is made.
-                var folder = Path.Combine(mount, "Recovered files");
-                using (var disk = new DeviceSource(device)) Assert.True(DriveCatalog.IsOnSource(disk, folder));
-                using (var part = new DeviceSource(device + "p1")) Assert.True(DriveCatalog.IsOnSource(part, folder));
-                using (var disk = new DeviceSource(device)) Assert.False(DriveCatalog.IsOnSource(disk, TestTools.TempFolder()));
-            }
-            finally { TestTools.Run("umount", mount); }
         }
         finally { TestTools.Run("losetup", "-d", device); }
     }

@@ -207,45 +207,35 @@ public class ViewModelTests
     }
 
     [Fact]
-    public async Task SaveRefusesAFolderOnTheDeviceBeingRead()
+    public async Task SaveRefusesAFolderOnTheDeviceBeingReadAlsoThroughALink()
     {
         var image = Disk();
         var mount = TestTools.TempFolder();
-        string device;
-        try
-        {
-            device = TestTools.Run("losetup", "-f", "--show", "-P", image).Trim();
-        }
-        catch (InvalidOperationException)
-        {
-            return; // no loop devices here
-        }
+        var device = TestTools.Run("losetup", "-f", "--show", "-P", image).Trim();
         // Where the kernel does not list the partitions itself, partx does.
         try { TestTools.Run("partx", "-u", device); }
         catch (InvalidOperationException) { }
         try
         {
+            // Partition 2 takes the folder: a file system the kernel here mounts.
+            TestTools.Run("mkfs.ext2", "-q", device + "p2");
+            TestTools.Run("mount", device + "p2", mount);
             try
             {
-                // Partition 2 takes the folder: a file system the kernel here mounts.
-                TestTools.Run("mkfs.ext2", "-q", device + "p2");
-                TestTools.Run("mount", device + "p2", mount);
-            }
-            catch (InvalidOperationException)
-            {
-                return; // no mounting here
-            }
-            try
-            {
+                var link = Path.Combine(TestTools.TempFolder(), "link");
+                File.CreateSymbolicLink(link, mount);
                 using var vm = NewModel();
                 vm.SelectDrive(device);
                 await vm.ScanCommand.ExecuteAsync(null);
                 await vm.OpenPartitionCommand.ExecuteAsync(null);
-                await Save(vm, Path.Combine(mount, "Recovered files"));
-
-                Assert.Equal(DiskStep.Save, vm.Step);
-                Assert.StartsWith("Choose a folder on another drive. Saving onto the disk", vm.SaveError);
-                Assert.False(Directory.Exists(Path.Combine(mount, "Recovered files")));
+                foreach (var folder in new[] { Path.Combine(mount, "Recovered files"), Path.Combine(link, "out", "Recovered files") })
+                {
+                    await Save(vm, folder);
+                    Assert.Equal(DiskStep.Save, vm.Step);
+                    Assert.StartsWith("Choose a folder on another drive. Saving onto the disk", vm.SaveError);
+                    vm.BackCommand.Execute(null);
+                }
+                Assert.Equal(["lost+found"], Directory.GetFileSystemEntries(mount).Select(Path.GetFileName));
             }
             finally
             {

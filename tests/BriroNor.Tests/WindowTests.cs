@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BriroNor.Core.Licensing;
@@ -53,6 +54,24 @@ public class WindowTests
         window.MouseDown(point, MouseButton.Left);
         window.MouseUp(point, MouseButton.Left);
         Assert.Equal("/docs", vm.FolderPath);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void LicenceShowsTheToolsDemoTextsAndTheFreeSavesLeft()
+    {
+        var tool = new ToolInfo { Id = "partition", Name = "Partition Recovery", DemoDescription = "Shows all, saves some.", DemoShort = "Each saves 2 files." };
+        var window = new PartitionRecoveryWindow
+        {
+            DataContext = new PartitionRecoveryViewModel(Branding.Load(tool), new TrialCounter(Path.Combine(TestTools.TempFolder(), "saves"))),
+        };
+        window.Show();
+        window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Licence").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var licence = Assert.Single(window.OwnedWindows);
+        var texts = licence.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Take(3);
+        Assert.Equal(["Free demo", "Shows all, saves some.", "3 of 3 free saves left. Each saves 2 files."], texts);
         window.Close();
     }
 }

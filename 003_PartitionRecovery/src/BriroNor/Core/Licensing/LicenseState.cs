@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using BriroNor.UI;
 
 namespace BriroNor.Core.Licensing;
 
@@ -14,13 +15,17 @@ public sealed partial class LicenseState : ObservableObject
     private readonly TrialCounter _counter;
     private int _used;
 
-    public LicenseState(TrialCounter counter)
+    public LicenseState(TrialCounter counter, ToolInfo tool)
     {
         _counter = counter;
+        Tool = tool;
         RefreshDemo();
     }
 
     public bool IsDemo => true;
+
+    /// <summary>The tool this licence is for, with its demo texts.</summary>
+    public ToolInfo Tool { get; }
 
     /// <summary>The most files of one folder a demo save writes.</summary>
     public int ItemLimit => 25;

@@ -5,9 +5,10 @@ namespace BriroNor.Core.Licensing;
 /// <summary>Counts the demo's saves in a small file, so the count outlives the program.</summary>
 public sealed class TrialCounter(string path)
 {
-    /// <summary>The counter of one tool, under the user's local application data.</summary>
+    /// <summary>The counter of one tool, under the user's local application data (made where it is missing).</summary>
     public static TrialCounter ForTool(string toolId) => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BriroNor", toolId + ".saves"));
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "BriroNor", toolId + ".saves"));
 
     /// <summary>
     /// The saves made so far: none while there is no file. A file that cannot be read or holds no

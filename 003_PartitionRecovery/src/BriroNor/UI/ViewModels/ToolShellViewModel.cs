@@ -10,7 +10,7 @@ public abstract class ToolShellViewModel : ObservableObject
     protected ToolShellViewModel(Branding brand, IReadOnlyList<string> steps, TrialCounter? trial)
     {
         Brand = brand;
-        Licensing = new LicenseState(trial ?? TrialCounter.ForTool(brand.Tool.Id));
+        Licensing = new LicenseState(trial ?? TrialCounter.ForTool(brand.Tool.Id), brand.Tool);
         Steps = [.. steps.Select((name, i) => new ShellStep(i + 1, name))];
         HighlightStep(0);
     }

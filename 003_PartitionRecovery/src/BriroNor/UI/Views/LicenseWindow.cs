@@ -24,8 +24,8 @@ public sealed class LicenseWindow : Window
             Children =
             {
                 new TextBlock { Text = "Free demo", FontSize = 18, FontWeight = FontWeight.SemiBold },
-                new TextBlock { Text = $"The demo shows everything it finds and saves up to {licensing.ItemLimit} files per folder.", TextWrapping = TextWrapping.Wrap },
-                new TextBlock { Text = licensing.FreeSavesText },
+                new TextBlock { Text = licensing.Tool.DemoDescription, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = $"{licensing.FreeSavesText} {licensing.Tool.DemoShort}", TextWrapping = TextWrapping.Wrap },
                 close,
             },
         };
