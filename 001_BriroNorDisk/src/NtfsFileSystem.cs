@@ -191,6 +191,10 @@ internal sealed class NtfsFileSystem : FileSystem
         }
         if (!attribute.NonResident)
         {
+            if (a.Length < 0x18)
+            {
+                return null;
+            }
             var size = BinaryPrimitives.ReadInt32LittleEndian(a[0x10..]);
             var offset = BinaryPrimitives.ReadUInt16LittleEndian(a[0x14..]);
             if (size < 0 || offset + size > a.Length)
@@ -391,6 +395,9 @@ internal sealed class NtfsFileSystem : FileSystem
         {
             ct.ThrowIfCancellationRequested();
             var take = (int)Math.Min(256, count - n);
+            // Where the runs end before the stated size, the rest of the batch stays empty rather
+            // than holding the records of the previous batch.
+            batch.AsSpan(0, take * _recordSize).Clear();
             ReadRuns(_mftRuns, n * _recordSize, batch.AsSpan(0, take * _recordSize));
             for (var i = 0; i < take; i++)
             {
@@ -620,10 +627,10 @@ internal sealed class NtfsFileSystem : FileSystem
             // The runs must cover the size rounded up to whole clusters. With 4096-byte clusters,
             // a size of 5000 needs 2 clusters.
             var claimed = (s.Size + _cluster - 1) / _cluster;
-            var mapped = s.Runs.Count == 0 ? 0 : s.Runs[^1].Vcn + s.Runs[^1].Length;
+            var mapped = s.Runs.Sum(r => Math.Min(r.Vcn + r.Length, claimed) - Math.Min(r.Vcn, claimed));
             if (mapped < claimed && s.Size > 0)
             {
-                node.Problem = "Part of this file's location is missing; the rest is filled with zeros.";
+                node.Problem = "Part of this file's location is missing; the missing part is filled with zeros.";
             }
             // The cluster bitmap of the volume says whether this file's space is still allocated.
             // A deleted file whose clusters were reused may hold content that is something else.
@@ -709,6 +716,14 @@ internal sealed class NtfsFileSystem : FileSystem
         var real = Math.Min(s.ValidSize, s.Size);
         foreach (var run in s.Runs)
         {
+            // A missing piece leaves a gap before the run; it is written as zeros so that the run
+            // lands at its own place in the file.
+            var gap = Math.Min(run.Vcn * _cluster, s.Size) - produced;
+            if (gap > 0)
+            {
+                WriteZeros(output, gap, big);
+                produced += gap;
+            }
             if (produced >= s.Size)
             {
                 break;

@@ -114,6 +114,48 @@ public class DiskTests
         }
     }
 
+    [Theory]
+    // The table's own record (0) says its data holds 512 records, but its runs map only the 91 there are.
+    [InlineData(0, 0x30, 512 * 1024)]
+    // readme.txt's data, held in its record (69), says it is 18 bytes long: shorter than its own header.
+    [InlineData(69, 4, 18)]
+    public void LoadListsEachFileOfADamagedNtfsTableOnce(int record, int field, int value)
+    {
+        var image = Volume("ntfs");
+        var bytes = File.ReadAllBytes(image);
+        BitConverter.GetBytes(value).CopyTo(bytes, Attribute(bytes, record, 0x80) + field);
+        File.WriteAllBytes(image, bytes);
+        using var disk = DiskImage.Open(image);
+
+        var fs = Load(disk);
+
+        Assert.Equal(Expected("ntfs").Keys.Order(), Files(fs).Select(n => n.Path).Order());
+    }
+
+    [Fact]
+    public void ReadLeavesZerosWhereAPieceOfAnNtfsFileIsMissing()
+    {
+        var image = Volume("ntfs");
+        var bytes = File.ReadAllBytes(image);
+        // large.bin (record 71) has 8 runs of 32 clusters. Its runs now end after the first, and free record 16 becomes
+        // its extension (base record 71) with a copy of its data attribute starting at cluster 64: clusters 32 to 63 are lost.
+        int data = Attribute(bytes, 71, 0x80), piece = Attribute(bytes, 16, 0x10);
+        Array.Copy(bytes, data, bytes, piece, 96);
+        bytes[data + 64 + 4] = 0;
+        bytes[Record(bytes, 16) + 0x20] = 71;
+        bytes[piece + 0x10] = 64;
+        // The piece's runs begin with the third run, given with its absolute cluster 4207, and go on as they were.
+        bytes[piece + 0x20] = 64 + 6;
+        new byte[] { 0x21, 0x20, 0x6F, 0x10 }.CopyTo(bytes, piece + 64 + 6);
+        File.WriteAllBytes(image, bytes);
+        using var disk = DiskImage.Open(image);
+
+        var fs = Load(disk);
+
+        Assert.Equal([.. Blocks("large", 0, 4, 'L'), .. new byte[4 * 4096], .. Blocks("large", 8, 24, 'L')], Read(fs, "/docs/large.bin"));
+        Assert.NotNull(Node(fs, "/docs/large.bin").Problem);
+    }
+
     [Fact]
     public void SaveWritesAtMostTheLimitOfEachFolder()
     {
@@ -231,6 +273,18 @@ public class DiskTests
         var output = new MemoryStream();
         fs.CopyTo(Node(fs, path), output);
         return output.ToArray();
+    }
+
+    /// <summary>Where file record NUMBER lies in the NTFS image, whose clusters are 512 bytes and records 1024.</summary>
+    private static int Record(byte[] image, int number) => BitConverter.ToInt32(image, 0x30) * 512 + number * 1024;
+
+    /// <summary>Where the first attribute of the type lies in file record NUMBER of the NTFS image.</summary>
+    private static int Attribute(byte[] image, int number, int type)
+    {
+        var at = Record(image, number);
+        at += BitConverter.ToUInt16(image, at + 0x14);
+        while (BitConverter.ToInt32(image, at) != type) at += BitConverter.ToInt32(image, at + 4);
+        return at;
     }
 
     /// <summary>Blocks of 4096 bytes, each "NAME NNNNN" and filler, as make-images.sh writes them.</summary>

@@ -95,4 +95,25 @@ public class PhotoTests
         using var source = new ImageFileSource(Image(folder, jpeg[..^2]).Path);
         Assert.Empty(Scan(source));
     }
+
+    /// <summary>
+    /// A RAW file has no end of its own and runs to the next file's start; in an image that ends a
+    /// few hundred bytes into a sector, with nothing after it, it runs to the image's end.
+    /// </summary>
+    [Fact]
+    public async Task OpenEndedRawRunsToTheEndOfAnImageEndingInASector()
+    {
+        var folder = TestTools.TempFolder();
+        var path = Picture(folder, "e.tif", "100x80");
+        TestTools.Run("exiftool", "-q", "-overwrite_original", "-Make=OLYMPUS", path);
+        var tiff = File.ReadAllBytes(path);
+        var bytes = new byte[4096 + (tiff.Length + 511) / 512 * 512 + 300];
+        tiff.CopyTo(bytes, 4096);
+        var image = Path.Combine(folder, "disk.img");
+        File.WriteAllBytes(image, bytes);
+
+        using var source = new ImageFileSource(image);
+        var photo = Assert.Single(await Task.Run(() => Scan(source)).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.Equal((4096L, bytes.Length - 4096L, ".orf"), (photo.Offset, photo.Length, photo.Extension));
+    }
 }

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Text;
 using BriroNor.Media.Video;
 using Xunit;
 
@@ -146,13 +147,55 @@ public class VideoTests
         Assert.False(File.Exists(output));
     }
 
-    /// <summary>Bytes without boxes or frames are no video, and a repair is refused.</summary>
+    /// <summary>
+    /// An HEVC recording without its index is rebuilt from a reference whose hvcC lists a parameter
+    /// set of a single byte, here ahead of the VPS; the set is passed over.
+    /// </summary>
     [Fact]
-    public void FileWithoutVideoDataIsNoVideo()
+    public void HevcVideoIsRebuiltFromAReferenceWithAOneByteParameterSet()
+    {
+        var original = Make("original.mp4", "aac", "-x265-params log-level=error", codec: "libx265");
+        var reference = Make("reference.mp4", "aac", "-x265-params log-level=error", "testsrc2", "libx265");
+        var broken = Cut(original, File.ReadAllBytes(original).AsSpan().LastIndexOf("moov"u8) - 4);
+        var bytes = File.ReadAllBytes(reference);
+        var moov = bytes.AsSpan().LastIndexOf("moov"u8) - 4;
+        // The moov comes last, so it and the boxes down to the hvcC can grow by three bytes
+        // without moving a frame.
+        foreach (var type in new[] { "moov", "trak", "mdia", "minf", "stbl", "stsd", "hev1", "hvcC" })
+        {
+            var at = moov + bytes.AsSpan(moov).IndexOf(Encoding.Latin1.GetBytes(type)) - 4;
+            BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(at), BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(at)) + 3);
+        }
+        // The first array follows the box header and 23 bytes of fields: a type byte, a two-byte
+        // count, then each set's two-byte size and bytes. It gains a set of one byte, the VPS's first.
+        var array = moov + bytes.AsSpan(moov).IndexOf("hvcC"u8) + 4 + 23;
+        bytes[array + 2]++;
+        File.WriteAllBytes(reference, [.. bytes[..(array + 3)], 0, 1, bytes[array + 5], .. bytes[(array + 3)..]]);
+        var output = Path.Combine(_folder, "out.mp4");
+
+        VideoRepairer.Repair(broken, output, reference);
+        Decodes(output);
+        var frames = Packets(output).Select(p => p.Split(',')[^1]).ToArray();
+        Assert.InRange(frames.Length, 70, 75);
+        Assert.Equal(Packets(original).Select(p => p.Split(',')[^1]).Take(frames.Length), frames);
+    }
+
+    /// <summary>
+    /// Bytes without boxes or frames are no video, and a repair is refused; so are bytes behind a
+    /// box whose 64-bit size reaches far past the end of the file.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FileWithoutVideoDataIsNoVideo(bool hugeBox)
     {
         var path = Path.Combine(_folder, "noise.mp4");
         var bytes = new byte[64 * 1024];
         new Random(1).NextBytes(bytes);
+        // A free box of 16 bytes, then one of size 1 whose 64-bit size is just under long.MaxValue.
+        if (hugeBox)
+            Convert.FromHexString("00000010" + "66726565" + "0000000000000000" + "00000001" + "66726565" + "7FFFFFFFFFFFFFF0")
+                .CopyTo(bytes, 0);
         File.WriteAllBytes(path, bytes);
 
         var diagnosis = VideoRepairer.Inspect(path);

@@ -113,6 +113,34 @@ public class ViewModelTests
     }
 
     [Fact]
+    public async Task ReadErrorInTheQuickScanShowsSourceError()
+    {
+        // The disk lies on an ext2 volume whose block map beyond the disk's first 48 KiB is broken, so reading there fails.
+        var volume = Path.Combine(TestTools.TempFolder(), "ext2.img");
+        TestTools.Run("mkfs.ext2", "-q", "-b", "4096", "-d", Path.GetDirectoryName(Disk())!, volume, "32M");
+        var map = long.Parse(TestTools.Run("debugfs", "-R", "stat /disk.img", volume).Split("(IND):")[1].Split(',')[0]);
+        using (var file = File.OpenWrite(volume))
+        {
+            file.Position = map * 4096;
+            file.Write(BitConverter.GetBytes(99999999));
+        }
+        var mount = TestTools.TempFolder();
+        TestTools.Run("mount", "-o", "loop,ro", volume, mount);
+        try
+        {
+            using var vm = await Scanned(Path.Combine(mount, "disk.img"));
+
+            Assert.Equal(DiskStep.Source, vm.Step);
+            Assert.StartsWith("Reading the drive failed", vm.SourceError);
+            Assert.Empty(vm.Partitions);
+        }
+        finally
+        {
+            TestTools.Run("umount", mount);
+        }
+    }
+
+    [Fact]
     public async Task OpenedPartitionShowsItsFilesAndTheSelectionFollowsTicks()
     {
         using var vm = await Opened(Disk());

@@ -167,8 +167,8 @@ public sealed class PhotoScanner(ByteSource source, PhotoScanOptions? options = 
                     return position + offset - start;
             }
 
-            // Stay sector-aligned through a short read.
-            position += buffered / step * step;
+            // Stay sector-aligned through a short read, and move on by at least a sector.
+            position += Math.Max(step, buffered / step * step);
         }
 
         return end - start;

@@ -149,7 +149,7 @@ public static class Mp4Boxes
         }
         // A size of -1 rather than null keeps the type and offset, so a caller can still see which
         // box starts here; Children stops at it instead of slicing past the buffer.
-        if (size < headerSize || offset + size > limit)
+        if (size < headerSize || size > limit - offset)
             // A size that disagrees with the file is how a recorder prints a length it
             // overflowed, and the boundary found by scanning is what decides.
             return new Mp4Box(type, offset, headerSize, -1);

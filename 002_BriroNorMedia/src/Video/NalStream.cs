@@ -375,8 +375,8 @@ internal sealed class NalStream
 
     private void LearnParameterSet(ReadOnlySpan<byte> nal)
     {
-        // BitReader flags running out through Failed, but span indexing can still throw on short
-        // input. Catching that keeps a bad set from aborting the track.
+        // BitReader flags running out through Failed, but span indexing and slicing can still throw
+        // on short input. Catching that keeps a bad set from aborting the track.
         try
         {
             if (_codec == VideoCodecKind.H264)
@@ -388,7 +388,7 @@ internal sealed class NalStream
                 LearnHevc(nal);
             }
         }
-        catch (IndexOutOfRangeException)
+        catch (Exception e) when (e is IndexOutOfRangeException or ArgumentOutOfRangeException)
         {
             // A corrupt parameter set leaves the earlier ones in effect.
         }

@@ -396,7 +396,6 @@ public static class VideoRepairer
                             for (int at = pos + c; at < got; at += c)
                                 if (nal.StartsCutFrame(window.AsSpan(0, got), at))
                                 {
-                                    damaged += got - at;
                                     next = Math.Min(next, at);
                                     break;
                                 }
@@ -585,10 +584,10 @@ public static class VideoRepairer
         if (gaps.Count == 0)
             return;
         int gap = gaps.GroupBy(d => d).OrderByDescending(g => g.Count()).First().Key;
-        // Frames are dropped one at a time from the end, down to the group's first frame, until
+        // Frames are dropped one at a time from the end, down to the group's first two, until
         // the POCs left have no step larger than gap; the group's first frame is never dropped. If
         // every frame that can be dropped has been and gaps remain, nothing is removed.
-        for (int n = frames.Count; n > last; n--)
+        for (int n = frames.Count; n > last + 1; n--)
         {
             var pocs = frames.Skip(last).Take(n - last).Select(f => f.Poc).OrderBy(p => p).ToList();
             bool even = true;

@@ -294,7 +294,18 @@ public sealed partial class PartitionRecoveryViewModel : ToolShellViewModel, Sys
         _disk = disk;
         DiskTitle = option.Title;
 
-        var quick = await Task.Run(() => PartitionScanner.Quick(disk));
+        List<FoundPartition> quick;
+        try
+        {
+            quick = await Task.Run(() => PartitionScanner.Quick(disk));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A read error on a damaged drive is shown like an open failure, and the disk is let go.
+            CloseDisk();
+            SourceError = "Reading the drive failed: " + e.Message;
+            return;
+        }
         _found.Clear();
         _found.AddRange(quick);
         DeepScanDone = false;

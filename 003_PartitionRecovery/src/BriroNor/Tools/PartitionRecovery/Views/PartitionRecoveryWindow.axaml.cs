@@ -121,7 +121,15 @@ public partial class PartitionRecoveryWindow : Window
         });
         if (file?.TryGetLocalPath() is { } path)
         {
-            await File.WriteAllTextAsync(path, Vm.BuildReport());
+            try
+            {
+                await File.WriteAllTextAsync(path, Vm.BuildReport());
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // A locked or read-only file is told on the Done screen, after the save's own warnings.
+                Vm.ResultWarnings = (Vm.ResultWarnings + Environment.NewLine + "The report could not be saved: " + ex.Message).Trim();
+            }
         }
     }
 
