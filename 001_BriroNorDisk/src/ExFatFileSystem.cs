@@ -61,12 +61,12 @@ internal sealed class ExFatFileSystem : ClusterFileSystem
             var t = dir[i]; if (t == 0) break;
             var basic = t & 0x7F;
             if (basic != 0x05) continue;                                    // File Directory Entry
-            var deletedSet = (t & 0x80) == 0 || deleted;
+            var isDeleted = (t & 0x80) == 0 || deleted;
             var sec = dir[i + 1];
             if (sec < 2 || i + 32 * (sec + 1) > dir.Length) continue;
             // For exFAT, note that the deleted bit of the stream is cleared on deletion, so the deletion judgment relies on the file entry.
             var s = i + 32;
-            if ((dir[s] & 0x7F) != 0x40 || !deletedSet && dir[s] != 0xC0) continue;
+            if ((dir[s] & 0x7F) != 0x40 || !isDeleted && dir[s] != 0xC0) continue;
             int nameLen = dir[s + 3]; var sb = new StringBuilder();
             for (int j = 0; j < sec - 1 && sb.Length < nameLen; j++)
             {
@@ -76,23 +76,23 @@ internal sealed class ExFatFileSystem : ClusterFileSystem
             if (sb.Length == 0) continue;
             var attr = BinaryPrimitives.ReadUInt16LittleEndian(dir.AsSpan(i + 4));
             var c = new ClusterContent(BinaryPrimitives.ReadUInt32LittleEndian(dir.AsSpan(s + 20)), BinaryPrimitives.ReadInt64LittleEndian(dir.AsSpan(s + 24)), (dir[s + 1] & 0x02) != 0);
-            if (deletedSet && !c.Consecutive && c.FirstCluster != 0)
+            if (isDeleted && !c.Consecutive && c.FirstCluster != 0)
             {
                 var need = (c.Size + ClusterSize - 1) / ClusterSize;
-                var chain = Chain(c.FirstCluster, need, out var cycles);
-                if (cycles || chain.Count != need) c = c with { Consecutive = true };   // The chain cannot be followed; read the clusters as contiguous.
+                var chain = Chain(c.FirstCluster, need, out var broken);
+                if (broken || chain.Count != need) c = c with { Consecutive = true };   // The chain cannot be followed; read the clusters as contiguous.
             }
             if (c.FirstCluster != 0 && !ValidCluster(c.FirstCluster)) continue;
-            var n2 = new FsNode(sb.ToString(), (attr & 0x10) != 0)
+            var node = new FsNode(sb.ToString(), (attr & 0x10) != 0)
             {
-                Deleted = deletedSet,
+                Deleted = isDeleted,
                 Created = Stamp(dir, i + 8, dir[i + 20]), Modified = Stamp(dir, i + 12, dir[i + 21])
             };
-            parent.Add(n2);
-            if ((attr & 0x10) == 0) { MarkHealth(n2, c); continue; }
+            parent.Add(node);
+            if ((attr & 0x10) == 0) { MarkHealth(node, c); continue; }
             if (c.FirstCluster == 0 || !visited.Add(c.FirstCluster)) continue;
             var data = ReadClusters(Clusters(c, out _), Math.Min(c.Size, 1 << 28));
-            ReadDirectory(data, n2, deletedSet, visited, depth + 1, ct);
+            ReadDirectory(data, node, isDeleted, visited, depth + 1, ct);
         }
     }
     private static DateTime? Stamp(byte[] d, int at, byte tenMs)

@@ -17,8 +17,8 @@ internal sealed class FatFileSystem : ClusterFileSystem
     private static Encoding CreateOem() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); return Encoding.GetEncoding(437); }
     public static FatFileSystem Mount(ByteSource volume, BootInfo boot)
     {
-        var sector = new byte[512]; volume.Read(0, sector); var backup = BootSector.Parse(sector)?.Kind is FsKind.Fat12 or FsKind.Fat16 or FsKind.Fat32;
-        if (!backup && boot.BackupSector > 0) volume.Read(boot.BackupSector * boot.BytesPerSector, sector);
+        var sector = new byte[512]; volume.Read(0, sector); var primaryValid = BootSector.Parse(sector)?.Kind is FsKind.Fat12 or FsKind.Fat16 or FsKind.Fat32;
+        if (!primaryValid && boot.BackupSector > 0) volume.Read(boot.BackupSector * boot.BytesPerSector, sector);
         var bps = boot.BytesPerSector; var tableCount = sector[16]; long spf = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(22));
         if (spf == 0) spf = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(36));
         var fs = new FatFileSystem(volume, boot) { _rootEntries = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(17)), _rootCluster = boot.Kind == FsKind.Fat32 ? BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(44)) : 0 };

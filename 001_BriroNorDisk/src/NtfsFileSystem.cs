@@ -347,7 +347,7 @@ internal sealed class NtfsFileSystem : FileSystem
         }
         // ReadRuns stops at the first run beyond the wanted offset, so the merged runs have to be
         // in VCN order.
-        _mftRuns.Sort((s, b) => s.Vcn.CompareTo(b.Vcn));
+        _mftRuns.Sort((a, b) => a.Vcn.CompareTo(b.Vcn));
     }
 
     private static IEnumerable<(int Type, long StartVcn, long Number)> AttributeListEntries(byte[] list)

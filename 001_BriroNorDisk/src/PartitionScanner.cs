@@ -182,10 +182,10 @@ public static class PartitionScanner
         {
             // The primary header is at LBA 1 and the backup at the last LBA. The first one that
             // yields entries wins.
-            foreach (long primary in new long[] { 1, disk.Length / sector - 1 })
+            foreach (long headerLba in new long[] { 1, disk.Length / sector - 1 })
             {
                 byte[] header = new byte[sector];
-                if (disk.Read(primary * sector, header) < 92) continue;
+                if (disk.Read(headerLba * sector, header) < 92) continue;
                 if (!header.AsSpan(0, 8).SequenceEqual("EFI PART"u8)) continue;
                 long entriesLba = BinaryPrimitives.ReadInt64LittleEndian(header.AsSpan(72));
                 int count = (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(80));
@@ -209,7 +209,7 @@ public static class PartitionScanner
                     string name = Encoding.Unicode.GetString(entry[56..128]).TrimEnd('\0');
                     string label = GptTypes.TryGetValue(type, out string? known) ? known : type.ToString();
                     var item = Listed(disk, "GPT", i + 1, start * sector, (end - start + 1) * sector, name.Length > 0 ? $"{label} \"{name}\"" : label);
-                    if (primary != 1) item.Note = AddNote(item.Note, "Listed only in the backup GPT (the primary one is damaged)");
+                    if (headerLba != 1) item.Note = AddNote(item.Note, "Listed only in the backup GPT (the primary one is damaged)");
                     list.Add(item);
                 }
                 if (list.Count > 0) return list;

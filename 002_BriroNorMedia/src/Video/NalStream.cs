@@ -140,7 +140,7 @@ internal sealed class NalStream
         var pos = offset;
         var started = false;
         var key = false;
-        var leading = false;
+        var resetsOrder = false;
         var order = 0;
         int frameNum = -1, address = -1;
         // At least one byte must follow the length prefix, so a prefix that ends exactly at the
@@ -188,7 +188,7 @@ internal sealed class NalStream
                         return null;
                     }
                     key = info.IsKey;
-                    leading = info.ResetsOrder;
+                    resetsOrder = info.ResetsOrder;
                     frameNum = header.FrameNum;
                     // Poc moves the running order state, so it runs only when committing. A probe
                     // reports order 0.
@@ -251,7 +251,7 @@ internal sealed class NalStream
                 _lastPocLsb = frameNum;
             }
         }
-        return new AccessUnit(baseOffset + offset, pos - offset, key, leading, order, frameNum);
+        return new AccessUnit(baseOffset + offset, pos - offset, key, resetsOrder, order, frameNum);
     }
 
     /// Whether <paramref name="offset"/> starts a frame the cut point interrupts rather than
@@ -361,8 +361,8 @@ internal sealed class NalStream
             }
             var irap = kind is >= 16 and <= 21;
             // BLA and IDR pictures restart the order; CRA does not.
-            var leading = kind is >= 16 and <= 20;
-            return new NalInfo(true, true, first, first, false, irap, leading, false, kind, 0, temporal);
+            var resetsOrder = kind is >= 16 and <= 20;
+            return new NalInfo(true, true, first, first, false, irap, resetsOrder, false, kind, 0, temporal);
         }
         return kind switch
         {

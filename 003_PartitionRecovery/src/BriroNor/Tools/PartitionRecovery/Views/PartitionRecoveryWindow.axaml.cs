@@ -26,7 +26,7 @@ public partial class PartitionRecoveryWindow : Window
     public PartitionRecoveryWindow()
     {
         InitializeComponent();
-        SourceList.ItemTemplate = new FuncDataTemplate<SourceOption>((_, _) => BuildPartitionEntry());
+        SourceList.ItemTemplate = new FuncDataTemplate<SourceOption>((_, _) => BuildSourceEntry());
         PartitionList.ItemTemplate = new FuncDataTemplate<PartitionItem>((_, _) => BuildPartitionHeader());
         FolderTree.ItemTemplate = new FuncTreeDataTemplate<NodeItem>((_, _) => BuildEntryRow(), folder => folder.Folders);
         FileList.ItemTemplate = new FuncDataTemplate<NodeItem>((_, _) => BuildEntryRow());
@@ -140,7 +140,7 @@ public partial class PartitionRecoveryWindow : Window
     /// All bindings here are path-only, so they resolve against the DataContext the list gives
     /// each entry.
     /// </summary>
-    private static Control BuildPartitionEntry()
+    private static Control BuildSourceEntry()
     {
         // The Auto column takes the badge's 40 plus its 14 right margin, so 54; the text gets
         // the rest.
