@@ -24,7 +24,7 @@ internal sealed class ExFatFileSystem : ClusterFileSystem
             EndOfChain = 0xFFFFFFF7u,
         };
         fs.ClusterCount = Math.Min(fs.ClusterCount, Math.Max(0L, (boot.VolumeBytes - fs.HeapStart) / fs.ClusterSize));
-        var fatOff = (long)BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(80)) * bps;
+        var fatOff = BinaryPrimitives.ReadUInt32LittleEndian(sector.AsSpan(80)) * bps;
         var raw = new byte[(fs.ClusterCount + 2) * 4];
         volume.Read(fatOff, raw);
         if (BinaryPrimitives.ReadUInt32LittleEndian(raw) != 0xFFFFFFF8u) throw new InvalidDataException("The exFAT allocation table could not be read.");

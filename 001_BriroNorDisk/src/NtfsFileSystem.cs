@@ -459,7 +459,7 @@ internal sealed class NtfsFileSystem : FileSystem
         _bitmap = files.TryGetValue(6, out var bitmap) ? ReadData(bitmap.Data.Where(a => a.Name.Length == 0).ToList()) : null;
         foreach (var info in files.Values)
         {
-            if (info.Name is null || info.Number == 5)
+            if (info.Name is null || info.Number == RootRecord)
             {
                 continue;
             }

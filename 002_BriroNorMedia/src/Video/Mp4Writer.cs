@@ -27,7 +27,7 @@ public static class Mp4Writer
                 var count = Math.Min(perChunk, samples.Count - i);
                 chunks.Add((ti, i, count, (double)elapsed / tracks[ti].Timescale));
                 for (var k = 0; k < count; k++)
-                    elapsed += (long)samples[i + k].Duration;
+                    elapsed += samples[i + k].Duration;
             }
         }
         // Chunks are interleaved by decode start time in seconds, so tracks play without long
@@ -205,12 +205,11 @@ public static class Mp4Writer
         if (mediaTime < 0)
             return null;
 
-        var duration = movieDuration;
         var copy = (byte[])entry.Clone();
         if (v1)
-            BinaryPrimitives.WriteUInt64BigEndian(copy, (ulong)duration);
+            BinaryPrimitives.WriteUInt64BigEndian(copy, (ulong)movieDuration);
         else
-            BinaryPrimitives.WriteUInt32BigEndian(copy, (uint)Math.Min(duration, uint.MaxValue));
+            BinaryPrimitives.WriteUInt32BigEndian(copy, (uint)Math.Min(movieDuration, uint.MaxValue));
 
         return Mp4Boxes.Box("edts", Mp4Boxes.FullBox("elst", original[0], 0, U32(1), copy));
     }

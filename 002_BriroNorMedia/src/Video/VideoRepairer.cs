@@ -120,7 +120,7 @@ public static class VideoRepairer
             inFile++;
         }
         // Math.Max keeps a timescale of zero from dividing by zero.
-        double seconds = (double)t.Samples.Take(inFile).Sum(s => (long)s.Duration) / Math.Max(1u, t.Timescale);
+        double seconds = (double)t.Samples.Take(inFile).Sum(s => s.Duration) / Math.Max(1u, t.Timescale);
         return new TrackSummary(t.Kind, CodecName(t.Codec), t.Samples.Count, inFile, seconds, t.Width, t.Height);
     }
 
@@ -556,7 +556,7 @@ public static class VideoRepairer
         int between = 0;
         for (int i = 0; i < frames.Count; i++)
             between = Math.Max(between, i - pos[i]);
-        shift = (int)(between * (long)duration);
+        shift = (int)(between * duration);
         var samples = new List<Mp4Sample>(frames.Count);
         for (int i = 0; i < frames.Count; i++)
             samples.Add(new Mp4Sample
@@ -663,7 +663,7 @@ public static class VideoRepairer
                 // The window was read from pos - 4, so a match found at index at of window[4..]
                 // begins at file offset pos + at, and its box header starts four bytes before
                 // that.
-                long headerAt = pos - 4 + 4 + at - 4;
+                long headerAt = pos + at - 4;
                 if (Mp4Boxes.ReadHeader(file, headerAt, length) is { Size: > 0 } b && b.Type == type)
                     return headerAt;
                 int next = window[(4 + at + 1)..].IndexOf(needle);
