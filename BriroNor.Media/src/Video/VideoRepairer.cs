@@ -208,13 +208,13 @@ public static class VideoRepairer
             tracks.Add(t with { Samples = samples });
         }
 
-        double truncated = LimitDuration(tracks, maxSeconds);
+        double secondsLeftOut = LimitDuration(tracks, maxSeconds);
         Mp4Writer.Write(file, d.Movie!, tracks, d.FtypBox ?? DefaultFtyp(), outputPath, progress, ct);
 
         var result = new VideoRepairResult
         {
             OutputPath = outputPath,
-            SecondsLeftOut = truncated,
+            SecondsLeftOut = secondsLeftOut,
             Method = d.Problem == VideoProblem.Truncated ? "Index rebuilt for the part of the video that is in the file" : "File rebuilt",
             Tracks = tracks.Where(t => t.Samples.Count > 0).Select(t => Summarize(t, long.MaxValue)).ToList(),
         };
@@ -441,12 +441,12 @@ public static class VideoRepairer
         if (pcmFrame > 0 && pcm.Count > 0)
             tracks.Add(refAudio! with { Samples = pcm, ElstEntry = null, SamplesPerChunk = 1024 });
 
-        double truncated = LimitDuration(tracks, maxSeconds);
+        double secondsLeftOut = LimitDuration(tracks, maxSeconds);
         var result = new VideoRepairResult
         {
             OutputPath = outputPath,
             Method = "Index rebuilt from the frames found in the file, with the settings of the reference video",
-            SecondsLeftOut = truncated,
+            SecondsLeftOut = secondsLeftOut,
             Tracks = tracks.Select(t => Summarize(t, long.MaxValue)).ToList(),
         };
         if (droppedAudio > 0)
